@@ -50,4 +50,12 @@ namespace WordPrinter
 			MailboxDemo.UserInput = Console.ReadLine();
 		}
 	}
+
+	internal static class Program
+	{
+		public static void Main()
+		{
+			MailboxDemo.Run();
+		}
+	}
 }
