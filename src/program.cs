@@ -12,12 +12,12 @@ public static class Main
 {
   public static FSharpMailboxProcessor<string> agent1
   {
-    get { return WordPrinter.MailboxDemo.MainAgent; }
+    get { return WordPrinter.MailboxDemo.Agent1; }
   }
 
   public static FSharpMailboxProcessor<string> agent2
   {
-    get { return WordPrinter.MailboxDemo.WorkerAgent; }
+    get { return WordPrinter.MailboxDemo.Agent2; }
   }
 
   internal static FSharpAsync<T> ReceiveLoop<T>(FSharpMailboxProcessor<string> inbox, int count)
@@ -33,15 +33,15 @@ public static class Main
 
   internal static FSharpList<Unit> Agent1Actions
   {
-    get { return WordPrinter.MailboxDemo.FirstWords; }
+    get { return WordPrinter.MailboxDemo.Agent1Actions; }
   }
 
   internal static FSharpList<Unit> Agent2Actions
   {
-    get { return WordPrinter.MailboxDemo.SecondWords; }
+    get { return WordPrinter.MailboxDemo.Agent2Actions; }
   }
 
-  internal static string Greeting
+  internal static string UserInput
   {
     get { return WordPrinter.MailboxDemo.UserInput; }
   }
