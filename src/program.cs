@@ -101,7 +101,7 @@ public static class Main
 
   internal sealed class Agent1Startup : FSharpFunc<Unit, FSharpAsync<Unit>>
   {
-    public override FSharpAsync<Unit> Invoke(Unit _arg2)
+    public override FSharpAsync<Unit> Invoke(Unit unitVar)
     {
       var format = new PrintfFormat<IntPrinter, TextWriter, Unit, Unit, int>("[%d] agent1 ...");
       // The thread id is read when this runs, after the pause, not when the message arrived.
@@ -136,7 +136,7 @@ public static class Main
       this.count = count;
     }
 
-    public override FSharpAsync<Unit> Invoke(string _arg1)
+    public override FSharpAsync<Unit> Invoke(string message)
     {
       // The shared counter is bumped before printing, so the first message reports total=1. The
       // cell is created once per started mailbox and lives for that whole loop, so the total keeps
@@ -148,7 +148,7 @@ public static class Main
       MessagePrinter printer = PrintfModule.PrintFormatLineToTextWriter<MessagePrinter>(Console.Out, format);
       // InvokeFast applies thread id, message and total in one call. The binder chain wraps the
       // curried printer so each argument is applied in turn.
-      FSharpFunc<int, string>.InvokeFast<int, Unit>(new IntArgBinder(printer), Thread.CurrentThread.ManagedThreadId, _arg1, count.contents);
+      FSharpFunc<int, string>.InvokeFast<int, Unit>(new IntArgBinder(printer), Thread.CurrentThread.ManagedThreadId, message, count.contents);
       // The status line runs only after this 100 ms pause. It may report a different thread id
       // than the receive line, because the continuation can resume on another thread.
       FSharpAsync<Unit> pause = FSharpAsync.Sleep(100);
@@ -281,7 +281,7 @@ public static class Main
       this.count = count;
     }
 
-    public override FSharpAsync<T> Invoke(Unit _arg2)
+    public override FSharpAsync<T> Invoke(Unit unitVar)
     {
       var format = new PrintfFormat<IntPrinter, TextWriter, Unit, Unit, int>("[%d] agent2 ...");
       PrintfModule.PrintFormatLineToTextWriter<IntPrinter>(Console.Out, format).Invoke(Thread.CurrentThread.ManagedThreadId);
@@ -319,14 +319,14 @@ public static class Main
       this.count = count;
     }
 
-    public override FSharpAsync<T> Invoke(string _arg1)
+    public override FSharpAsync<T> Invoke(string message)
     {
       var format = new PrintfFormat<MessagePrinter, TextWriter, Unit, Unit, Tuple<int, string, int>>("[%d] agent2 received %A, total=%d messages");
       MessagePrinter printer = PrintfModule.PrintFormatLineToTextWriter<MessagePrinter>(Console.Out, format);
       // This prints count + 1 to match the value the next loop will carry. Starting from 0, the
       // first message reports total=1, like agent1. The int addition is unchecked and would wrap
       // past int.MaxValue.
-      FSharpFunc<int, string>.InvokeFast<int, Unit>(new IntArgRelay(printer), Thread.CurrentThread.ManagedThreadId, _arg1, count + 1);
+      FSharpFunc<int, string>.InvokeFast<int, Unit>(new IntArgRelay(printer), Thread.CurrentThread.ManagedThreadId, message, count + 1);
       // This pause delays both the status line and the next receive, so messages are handled no
       // faster than one per 100 ms.
       FSharpAsync<Unit> pause = FSharpAsync.Sleep(100);
