@@ -99,7 +99,7 @@ public static class Main
     }
   }
 
-  internal sealed class Agent1Startup : FSharpFunc<Unit, FSharpAsync<Unit>>
+  internal sealed class Agent1Idle : FSharpFunc<Unit, FSharpAsync<Unit>>
   {
     public override FSharpAsync<Unit> Invoke(Unit unitVar)
     {
@@ -152,7 +152,7 @@ public static class Main
       // The status line runs only after this 100 ms pause. It may report a different thread id
       // than the receive line, because the continuation can resume on another thread.
       FSharpAsync<Unit> pause = FSharpAsync.Sleep(100);
-      FSharpFunc<Unit, FSharpAsync<Unit>> next = new Agent1Startup();
+      FSharpFunc<Unit, FSharpAsync<Unit>> next = new Agent1Idle();
       return AsyncPrimitives.MakeAsync<Unit>(new UnitBindContinuation(pause, next));
     }
   }
