@@ -189,7 +189,7 @@ public static class Main
     {
       // A null FSharpOption is F#'s None, meaning no timeout. The step waits until a message is
       // posted.
-      FSharpAsync<string> receive = inbox.Receive((FSharpOption<int>) null);
+      FSharpAsync<string> receive = inbox.Receive(null);
       FSharpFunc<string, FSharpAsync<Unit>> handler = new Agent1ReceiveHandler(count);
       return AsyncPrimitives.MakeAsync<Unit>(new StringBindContinuation(receive, handler));
     }
@@ -367,7 +367,7 @@ public static class Main
     public override FSharpAsync<T> Invoke(Unit unitVar)
     {
       // This waits for the next message with no timeout, as agent1 does.
-      FSharpAsync<string> receive = inbox.Receive((FSharpOption<int>) null);
+      FSharpAsync<string> receive = inbox.Receive(null);
       FSharpFunc<string, FSharpAsync<T>> handler = new Agent2ReceiveHandler<T>(inbox, count);
       return AsyncPrimitives.MakeAsync<T>(new StringBindStep<T>(receive, handler));
     }
