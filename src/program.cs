@@ -152,8 +152,7 @@ public static class Main
       // The status line runs only after this 100 ms pause. It may report a different thread id
       // than the receive line, because the continuation can resume on another thread.
       FSharpAsync<Unit> pause = FSharpAsync.Sleep(100);
-      FSharpFunc<Unit, FSharpAsync<Unit>> next = new Agent1Idle();
-      return AsyncPrimitives.MakeAsync<Unit>(new UnitBindContinuation(pause, next));
+      return AsyncPrimitives.MakeAsync<Unit>(new UnitBindContinuation(pause, new Agent1Idle()));
     }
   }
 
@@ -190,8 +189,7 @@ public static class Main
       // A null FSharpOption is F#'s None, meaning no timeout. The step waits until a message is
       // posted.
       FSharpAsync<string> receive = inbox.Receive(null);
-      FSharpFunc<string, FSharpAsync<Unit>> handler = new Agent1ReceiveHandler(count);
-      return AsyncPrimitives.MakeAsync<Unit>(new StringBindContinuation(receive, handler));
+      return AsyncPrimitives.MakeAsync<Unit>(new StringBindContinuation(receive, new Agent1ReceiveHandler(count)));
     }
   }
 
@@ -331,8 +329,7 @@ public static class Main
       // faster than one per 100 ms.
       FSharpAsync<Unit> pause = FSharpAsync.Sleep(100);
       // The unchanged count is passed here. The idle step adds one when it restarts the loop.
-      FSharpFunc<Unit, FSharpAsync<T>> next = new Agent2Idle<T>(inbox, count);
-      return AsyncPrimitives.MakeAsync<T>(new GenericBindContinuation<T>(pause, next));
+      return AsyncPrimitives.MakeAsync<T>(new GenericBindContinuation<T>(pause, new Agent2Idle<T>(inbox, count)));
     }
   }
 
@@ -368,8 +365,7 @@ public static class Main
     {
       // This waits for the next message with no timeout, as agent1 does.
       FSharpAsync<string> receive = inbox.Receive(null);
-      FSharpFunc<string, FSharpAsync<T>> handler = new Agent2ReceiveHandler<T>(inbox, count);
-      return AsyncPrimitives.MakeAsync<T>(new StringBindStep<T>(receive, handler));
+      return AsyncPrimitives.MakeAsync<T>(new StringBindStep<T>(receive, new Agent2ReceiveHandler<T>(inbox, count)));
     }
   }
 
