@@ -35,19 +35,19 @@ namespace WordPrinter
 		{
 			// Null stands for F# None in the cancellation-token option, so neither agent can be
 			// cancelled from here.
-			MailboxDemo.Agent1 = FSharpMailboxProcessor<string>.Start(new Main.Agent1Factory(), null);
-			MailboxDemo.Agent2 = FSharpMailboxProcessor<string>.Start(new Main.Agent2Starter(), null);
-			MailboxDemo.MainFormat = new PrintfFormat<FSharpFunc<int, Unit>, TextWriter, Unit, Unit, int>("[%d] main");
+			Agent1 = FSharpMailboxProcessor<string>.Start(new Main.Agent1Factory(), null);
+			Agent2 = FSharpMailboxProcessor<string>.Start(new Main.Agent2Starter(), null);
+			MainFormat = new PrintfFormat<FSharpFunc<int, Unit>, TextWriter, Unit, Unit, int>("[%d] main");
 			// Writes the main thread's managed id to Console.Out through Main.LogFormat.
 			PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<int, Unit>>(Console.Out, Main.LogFormat).Invoke(Thread.CurrentThread.ManagedThreadId);
 			// ListModule.Map is eager, so each word reaches the function in list order before the
 			// next line runs. The returned list only holds units.
-			MailboxDemo.Agent1Actions = ListModule.Map<string, Unit>(new Main.PostToAgent1(), FSharpList<string>.Cons("the", FSharpList<string>.Cons("quick", FSharpList<string>.Cons("brown", FSharpList<string>.Cons("fox", FSharpList<string>.Empty)))));
-			MailboxDemo.Agent2Actions = ListModule.Map<string, Unit>(new Main.PostToAgent2(), FSharpList<string>.Cons("jumps", FSharpList<string>.Cons("over", FSharpList<string>.Cons("the", FSharpList<string>.Cons("lazy", FSharpList<string>.Cons("dog", FSharpList<string>.Empty))))));
+			Agent1Actions = ListModule.Map<string, Unit>(new Main.PostToAgent1(), FSharpList<string>.Cons("the", FSharpList<string>.Cons("quick", FSharpList<string>.Cons("brown", FSharpList<string>.Cons("fox", FSharpList<string>.Empty)))));
+			Agent2Actions = ListModule.Map<string, Unit>(new Main.PostToAgent2(), FSharpList<string>.Cons("jumps", FSharpList<string>.Cons("over", FSharpList<string>.Cons("the", FSharpList<string>.Cons("lazy", FSharpList<string>.Cons("dog", FSharpList<string>.Empty))))));
 			Console.WriteLine("<enter> to exit");
 			// Blocks the main thread until a line is read, or until input ends and ReadLine
 			// returns null.
-			MailboxDemo.UserInput = Console.ReadLine();
+			UserInput = Console.ReadLine();
 		}
 	}
 
